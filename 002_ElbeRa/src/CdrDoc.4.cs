@@ -1,0 +1,26 @@
+/*
+ * Checks a late-bound shape's type code, recursing through group members depth-first and stopping
+ * at the first bitmap.
+ */
+using System;
+using System.IO.Compression;
+using System.Web.Script.Serialization;
+using SD = System.Drawing;
+using SDI = System.Drawing.Imaging;
+
+namespace ElbeRa
+{
+    internal sealed partial class CdrDoc
+    {
+        // True if this shape (recursively) contains a bitmap/image.
+        static bool HasBitmap(dynamic s)
+        {
+            int t = (int)s.Type;
+            if (t == 5 /*cdrBitmapShape*/) return true;
+            if (t == 7 /*cdrGroupShape*/)
+                foreach (dynamic c in s.Shapes) if (HasBitmap(c)) return true;
+            // Other shape types, and groups without bitmaps (including empty ones), yield false.
+            return false;
+        }
+    }
+}
