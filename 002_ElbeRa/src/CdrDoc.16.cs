@@ -10,7 +10,7 @@ using Microsoft.CSharp.RuntimeBinder;
 namespace ElbeRa {
     internal sealed partial class CdrDoc {
         private object PosterRender(dynamic doc, Dictionary<string, object> p) {
-            var A = App();
+            dynamic A = App();
             step = "poster-render";
             var poster = Find(doc, (int)Json.Number(p, "id"));
             if (poster == null) throw new Exception("要拆分的海报已被删除");

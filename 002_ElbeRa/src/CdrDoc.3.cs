@@ -20,7 +20,7 @@ namespace ElbeRa {
                 } else {
                     // Title plus Index identifies a document; an entry that throws is skipped, not
                     // fatal.
-                    try { if ((bool)(e.Value.Title == doc.Title) && (int)e.Value.Index == (int)doc.Index) return e.Key; } catch (Exception) { }
+                    try { if ((bool)(((dynamic)e.Value).Title == doc.Title) && (int)((dynamic)e.Value).Index == (int)doc.Index) return e.Key; } catch (Exception) { }
                 }
             }
             // An unmatched document gets a new key: d plus 12 hex digits.

@@ -14,7 +14,7 @@ namespace ElbeRa
         private object Frame(dynamic doc)
         {
             this.step = "frame";
-            this.NotInFocusMode(doc);
+            NotInFocusMode(doc);
             dynamic selection = doc.SelectionRange;
             // Zero or several selected shapes both fall through to the page frame.
             if ((int)selection.Count == 1)
@@ -25,7 +25,7 @@ namespace ElbeRa
                 info.Add("ids", new object[] {
                     (int)shape.StaticID
                 });
-                info.Add("bounds", this.BoxOf(shape));
+                info.Add("bounds", BoxOf(shape));
                 info.Add("frame", "shape");
                 info.Add("title", (string)doc.Title);
                 return info;
@@ -60,7 +60,7 @@ namespace ElbeRa
             result.Add("doc", this.KeyOf(doc));
             // An empty ids array marks that no single shape defines the frame.
             result.Add("ids", new object[0]);
-            result.Add("bounds", this.Rect(left, top, right, bottom));
+            result.Add("bounds", Rect(left, top, right, bottom));
             result.Add("frame", "page");
             result.Add("title", (string)doc.Title);
             return result;
