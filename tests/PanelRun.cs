@@ -61,6 +61,15 @@ namespace ElbeRa.Tests
             return reply["data"];
         }
 
+        // The server stand-in, at the address that the panel's web/config.json names.
+        public static Process Server(string latest)
+        {
+            var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Server.exe") + "\" \"" + Path.Combine(Dir, "web", "config.json") + "\" " + latest)
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();   // listening on ...
+            return server;
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 20)
         {
             for (var until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; System.Threading.Thread.Sleep(200))
