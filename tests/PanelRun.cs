@@ -20,6 +20,7 @@ namespace ElbeRa.Tests
         public readonly string Data = Path.Combine(Path.GetTempPath(), "elbera-" + Guid.NewGuid().ToString("N"));
         public readonly Process Process;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        readonly System.Threading.ManualResetEvent closed = new System.Threading.ManualResetEvent(false);
         int seq;
 
         public string Home { get { return Path.Combine(Data, "ElbeRa"); } }
@@ -36,15 +37,25 @@ namespace ElbeRa.Tests
             start.EnvironmentVariables["XDG_DATA_HOME"] = Data;
             if (setup != null) setup(start);
             Process = Process.Start(start);
-            Process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
+            Process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else closed.Set(); };
             Process.BeginOutputReadLine();
         }
 
-        public Dictionary<string, object> Call(string method, object payload = null, int seconds = 30)
+        public Dictionary<string, object> Call(string method, object payload = null)
+        {
+            return Reply(Send(method, payload));
+        }
+
+        public string Send(string method, object payload = null)
         {
             var id = (++seq).ToString();
             Process.StandardInput.WriteLine(Serializer.Serialize(new Dictionary<string, object> { { "native", id }, { "method", method }, { "payload", payload } }));
             Process.StandardInput.Flush();
+            return id;
+        }
+
+        public Dictionary<string, object> Reply(string id, int seconds = 30)
+        {
             var until = DateTime.Now.AddSeconds(seconds);
             string line;
             while (lines.TryTake(out line, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
@@ -52,7 +63,14 @@ namespace ElbeRa.Tests
                 var reply = Serializer.Deserialize<Dictionary<string, object>>(line);
                 if ((string)reply["native"] == id) return reply;
             }
-            throw new TimeoutException("no reply to " + method);
+            throw new TimeoutException("no reply to " + id);
+        }
+
+        // Answers a dialog of the panel as a user would, with xdotool: arguments as xdotool takes them.
+        public static void Xdotool(string args)
+        {
+            using (var p = System.Diagnostics.Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }))
+                p.WaitForExit(20000);
         }
 
         public static object Ok(Dictionary<string, object> reply)
@@ -80,8 +98,8 @@ namespace ElbeRa.Tests
         public void Dispose()
         {
             try { if (!Process.HasExited) Process.Kill(); } catch (Exception) { }
-            Process.WaitForExit(10000);
-            // The panel quits by itself once its parent is gone.
+            // The panel quits by itself once its parent is gone, closing its end of the output.
+            closed.WaitOne(15000);
             try { Directory.Delete(Data, true); } catch (Exception) { }
         }
     }
