@@ -10,7 +10,6 @@ using System.IO;
 
 namespace ElbeRa {
     internal sealed partial class CdrDoc {
-
         private static bool HasVisibleContent(object doc) {
             // Any failure is logged and counted as content, so the caller still tries a real
             // export.
