@@ -35,6 +35,8 @@ namespace ElbeRa.Tests
                 : "\"" + Path.Combine(Dir, "ElbeRaCDR.exe") + "\" " + panelArgs)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Dir };
             start.EnvironmentVariables["XDG_DATA_HOME"] = Data;
+            // Mono keeps its file dialog's last folder in HOME/.mono; a folder gone since then stalls the dialog.
+            start.EnvironmentVariables["HOME"] = Data;
             if (setup != null) setup(start);
             Process = Process.Start(start);
             Process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else closed.Set(); };
