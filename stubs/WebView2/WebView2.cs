@@ -103,7 +103,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
-            lock (hosts) { Console.Out.WriteLine(webMessageAsJson); Console.Out.Flush(); }
+            Console.Out.WriteLine(webMessageAsJson);
+            Console.Out.Flush();
         }
     }
 }
