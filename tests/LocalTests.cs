@@ -15,10 +15,16 @@ namespace ElbeRa.Tests
             return folder;
         }
 
+        // Waits for the panel's dialog of that title, focuses it, then does what xdotool's "then" says.
+        static void Dialog(string title, string then)
+        {
+            PanelRun.Xdotool("search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync sleep 1 " + then);
+        }
+
         // Types into the named file dialog's name box and presses Enter.
         static void Answer(string title, string text)
         {
-            PanelRun.Xdotool("search --sync --onlyvisible --name \"^" + title + "$\" windowfocus --sync sleep 1 type --delay 10 '" + text + "'");
+            Dialog(title, "type --delay 10 '" + text + "'");
             PanelRun.Xdotool("key Return");
         }
 
@@ -103,7 +109,7 @@ namespace ElbeRa.Tests
             {
                 var id = panel.Send("dialog.folder");
                 // The tree's "Personal" node is HOME; then OK.
-                PanelRun.Xdotool("search --sync --onlyvisible --name \"^Browse For Folder$\" windowfocus --sync sleep 1 mousemove --window %1 100 87 click 1 sleep 0.5 mousemove --window %1 175 296 click 1");
+                Dialog("Browse For Folder", "mousemove --window %1 100 87 click 1 sleep 0.5 mousemove --window %1 175 296 click 1");
                 var token = PanelRun.Ok(panel.Reply(id));
                 Assert.Equal("out.png", PanelRun.Ok(panel.Call("folder.write", new { token, name = "out.png", base64 = "aGVsbG8=" })));
                 Assert.Equal("out (2).png", PanelRun.Ok(panel.Call("folder.write", new { token, name = "../out.png", base64 = "d29ybGQ=" })));
@@ -124,10 +130,10 @@ namespace ElbeRa.Tests
                 var token = ((Dictionary<string, object>)((System.Collections.ArrayList)PanelRun.Ok(panel.Reply(open)))[0])["token"];
                 Assert.Equal("big.png 太大", panel.Call("file.read", new { token })["error"]);
                 var save = panel.Send("dialog.save");
-                PanelRun.Xdotool("search --sync --onlyvisible --name \"^Save As$\" windowfocus --sync sleep 1 key Escape");
+                Dialog("Save As", "key Escape");
                 Assert.Null(PanelRun.Ok(panel.Reply(save)));
                 open = panel.Send("dialog.open");
-                PanelRun.Xdotool("search --sync --onlyvisible --name \"^Open$\" windowfocus --sync sleep 1 key Escape");
+                Dialog("Open", "key Escape");
                 Assert.Empty((System.Collections.ArrayList)PanelRun.Ok(panel.Reply(open)));
                 Assert.Equal("文件已失效，请重新选择", panel.Call("file.read", new { token = "f0" })["error"]);
                 Assert.Equal("文件已失效，请重新选择", panel.Call("folder.write", new { token = "f0", name = "x.png", base64 = "" })["error"]);

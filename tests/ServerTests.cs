@@ -16,30 +16,36 @@ namespace ElbeRa.Tests
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>((string)reply["body"]);
         }
 
+        // The panel, started by the host stand-in, with the server stand-in answering latest.
+        static void WithServer(string latest, System.Action<PanelRun> test)
+        {
+            using (var server = PanelRun.Server(latest))
+            using (var panel = new PanelRun())
+            {
+                try { test(panel); }
+                finally { server.Kill(); }
+            }
+        }
+
         [Fact]
         public void HttpGetAndPostReachTheServer()
         {
-            using (var server = PanelRun.Server("0.2.5"))
-            using (var panel = new PanelRun())
+            WithServer("0.2.5", panel =>
             {
-                try
+                var get = Echo(PanelRun.Ok(panel.Call("http", new { url = Url + "/api/ping" })));
+                Assert.Equal("GET", get["method"]);
+                Assert.Equal("/api/ping", get["path"]);
+                var post = Echo(PanelRun.Ok(panel.Call("http", new
                 {
-                    var get = Echo(PanelRun.Ok(panel.Call("http", new { url = Url + "/api/ping" })));
-                    Assert.Equal("GET", get["method"]);
-                    Assert.Equal("/api/ping", get["path"]);
-                    var post = Echo(PanelRun.Ok(panel.Call("http", new
-                    {
-                        url = Url + "/api/jobs", method = "post", body = "{\"n\":1}",
-                        headers = new Dictionary<string, object> { { "Authorization", "Bearer abc" }, { "X-Trace", "7" }, { "Content-Type", "text/plain" } }
-                    })));
-                    Assert.Equal("POST", post["method"]);
-                    Assert.Equal("{\"n\":1}", post["body"]);
-                    Assert.StartsWith("text/plain", (string)post["contentType"]);
-                    Assert.Equal("Bearer abc", post["authorization"]);
-                    Assert.Equal("7", ((Dictionary<string, object>)post["headers"])["x-trace"]);
-                }
-                finally { server.Kill(); }
-            }
+                    url = Url + "/api/jobs", method = "post", body = "{\"n\":1}",
+                    headers = new Dictionary<string, object> { { "Authorization", "Bearer abc" }, { "X-Trace", "7" }, { "Content-Type", "text/plain" } }
+                })));
+                Assert.Equal("POST", post["method"]);
+                Assert.Equal("{\"n\":1}", post["body"]);
+                Assert.StartsWith("text/plain", (string)post["contentType"]);
+                Assert.Equal("Bearer abc", post["authorization"]);
+                Assert.Equal("7", ((Dictionary<string, object>)post["headers"])["x-trace"]);
+            });
         }
 
         [Fact]
@@ -59,40 +65,30 @@ namespace ElbeRa.Tests
         [Fact]
         public void UpdateStatusTellsTheNewerVersion()
         {
-            using (var server = PanelRun.Server("0.3.0"))
-            using (var panel = new PanelRun())
+            WithServer("0.3.0", panel =>
             {
-                try
-                {
-                    var status = (Dictionary<string, object>)PanelRun.Ok(panel.Call("update.status"));
-                    Assert.Equal("0.2.4", status["current"]);
-                    Assert.Equal("0.3.0", status["latest"]);
-                    Assert.Equal(true, status["available"]);
-                }
-                finally { server.Kill(); }
-            }
+                var status = (Dictionary<string, object>)PanelRun.Ok(panel.Call("update.status"));
+                Assert.Equal("0.2.4", status["current"]);
+                Assert.Equal("0.3.0", status["latest"]);
+                Assert.Equal(true, status["available"]);
+            });
         }
 
         [Fact]
         public void UpdateStartRunsTheInstallerWhichWaitsForTheHost()
         {
-            using (var server = PanelRun.Server("0.2.5"))
-            using (var panel = new PanelRun())
+            WithServer("0.2.5", panel =>
             {
-                try
-                {
-                    Assert.Equal("版本号无效：../0.2.5", panel.Call("update.start", new { version = "../0.2.5" })["error"]);
-                    Assert.Equal(true, PanelRun.Ok(panel.Call("update.start", new { version = "0.2.5" })));
-                    var installed = Path.Combine(panel.Home, "update", "installed.txt");
-                    Assert.True(File.Exists(Path.Combine(panel.Home, "update", "ElbeRa-0.2.5.exe")));
-                    System.Threading.Thread.Sleep(1000);
-                    Assert.False(File.Exists(installed));
-                    panel.Process.Kill();   // CorelDRAW closes
-                    Assert.True(PanelRun.WaitFor(() => File.Exists(installed)));
-                    Assert.Equal("0.2.5.0", File.ReadAllText(installed).Trim());
-                }
-                finally { server.Kill(); }
-            }
+                Assert.Equal("版本号无效：../0.2.5", panel.Call("update.start", new { version = "../0.2.5" })["error"]);
+                Assert.Equal(true, PanelRun.Ok(panel.Call("update.start", new { version = "0.2.5" })));
+                var installed = Path.Combine(panel.Home, "update", "installed.txt");
+                Assert.True(File.Exists(Path.Combine(panel.Home, "update", "ElbeRa-0.2.5.exe")));
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(File.Exists(installed));
+                panel.Process.Kill();   // CorelDRAW closes
+                Assert.True(PanelRun.WaitFor(() => File.Exists(installed)));
+                Assert.Equal("0.2.5.0", File.ReadAllText(installed).Trim());
+            });
         }
     }
 }
