@@ -137,6 +137,16 @@ namespace ElbeRa.Tests
             }
             Assert.True(r.Visible);
             Assert.Equal(1, d.App.Documents.Count);
+            // A shape hidden before stays hidden; an area left empty, with content elsewhere on
+            // the page, gives a blank image.
+            var hidden = d.Rect(150, 25, 50, 50);
+            var lone = d.Rect(120, 25, 20, 50);
+            hidden.Visible = false;
+            outp = d.Run("render", new { doc = key, ids = new[] { hidden.StaticID, lone.StaticID }, rect = Box(110, -100, 200, 0), w = 90, h = 100 });
+            using (var area = d.Picture(outp["area"]))
+                Assert.Equal(Color.White.ToArgb(), area.GetPixel(20, 50).ToArgb());
+            Assert.False(hidden.Visible);
+            Assert.True(lone.Visible);
             Assert.Equal("取景范围无效", d.Error("render", new { doc = key, ids = new[] { r.StaticID }, rect = Box(0, -100, 100, 0), w = 8, h = 100 }));
             Assert.Equal("取景范围无效", d.Error("render", new { doc = key, ids = new[] { r.StaticID }, rect = Box(0, -100, 100, 0), w = 100, h = 4097 }));
         }

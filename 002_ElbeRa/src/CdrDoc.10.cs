@@ -1,8 +1,8 @@
 /*
  * Exports a page region to an image and, when the request yields shapes, also a black mask of
  * them. Visible shapes are hidden inside one command group, the region is exported, and that group
- * is undone. If any shape still reads hidden afterwards, visibility is restored by a redo and
- * Show. The shapes are then copied into a new document, blackened and exported with the same
+ * is undone. If any shape it hid still reads hidden afterwards, visibility is restored by a redo
+ * and Show. The shapes are then copied into a new document, blackened and exported with the same
  * bounds and size, and that copy is closed. The step field records the current phase, and both
  * files are returned under "area" and "mask".
  */
@@ -29,7 +29,8 @@ namespace ElbeRa {
                 step = "hide";
                 // Only shapes that are visible now are hidden, so the undo reverts just these
                 // changes.
-                var live = shapes.Where(s => (bool)((dynamic)s).Visible).ToList();
+                var was = shapes.Select(s => (bool)((dynamic)s).Visible).ToList();
+                var live = shapes.Where((s, i) => was[i]).ToList();
                 Exception err = null;
                 if (live.Count > 0) {
                     doc.BeginCommandGroup("图醒 · 读取区域");
@@ -43,15 +44,15 @@ namespace ElbeRa {
                     // Undo(1) relies on the command group counting as a single undo step.
                     try { doc.Undo(1); undid = true; } catch (Exception e) { Program.Log("undo-failed " + e.Message); }
                     shapes = Refetch(doc, p, shapes);
-                    // Shapes still hidden mean the undo did not match; a successful undo is taken
-                    // back with Redo, and Show then sets visibility directly.
-                    if (shapes.Where(s => !IsVisible(s)).ToList().Count > 0) {
+                    // Shapes hidden here and still hidden mean the undo did not match; a successful
+                    // undo is taken back with Redo, and Show then sets their visibility directly.
+                    if (shapes.Where((s, i) => was[i] && !IsVisible(s)).ToList().Count > 0) {
                         if (undid) {
                             Program.Log("undo-mismatch: redo and show");
                             try { doc.Redo(1); } catch (Exception e) { Program.Log("redo-failed " + e.Message); }
                             shapes = Refetch(doc, p, shapes);
                         }
-                        Show(shapes);
+                        Show(shapes.Where((s, i) => was[i]).ToList());
                     }
                     if (err != null) throw err;
                 } else {

@@ -74,7 +74,7 @@ namespace ElbeRa
             {
                 // A failure with visible content is rethrown with its original stack, and only an
                 // empty area becomes a blank w by h image.
-                if (HasVisibleContent(doc)) throw;
+                if (HasVisibleContent(doc, l, t, r, b)) throw;
                 Program.Log("export-empty: blank " + w + "x" + h);
                 Blank(file, w, h);
             }

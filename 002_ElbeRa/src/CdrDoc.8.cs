@@ -1,7 +1,7 @@
 /*
- * Renders the active page of a drawing to PNG through late-bound COM calls. The visibility check
- * and the white-image writer are separate helpers, and Export sets the options, exports a page
- * area and then checks that the file exists.
+ * Renders the active page of a drawing to PNG through late-bound COM calls. The area's visibility
+ * check and the white-image writer are separate helpers, and Export sets the options, exports a
+ * page area and then checks that the file exists.
  */
 using System;
 using System.Drawing;
@@ -10,10 +10,10 @@ using System.IO;
 
 namespace ElbeRa {
     internal sealed partial class CdrDoc {
-        private static bool HasVisibleContent(object doc) {
-            // Any failure is logged and counted as content, so the caller still tries a real
-            // export.
-            try { foreach (var layer in ((dynamic)doc).ActivePage.Layers) if ((bool)layer.Visible) foreach (var shape in layer.Shapes) if ((bool)shape.Visible) return true; return false; }
+        private static bool HasVisibleContent(object doc, double l, double t, double r, double b) {
+            // Only visible shapes that overlap the area (y up, from -b to -t) count. Any failure is
+            // logged and counted as content, so the caller still tries a real export.
+            try { foreach (var layer in ((dynamic)doc).ActivePage.Layers) if ((bool)layer.Visible) foreach (var shape in layer.Shapes) if ((bool)shape.Visible && shape.LeftX < r && shape.RightX > l && shape.BottomY < -t && shape.TopY > -b) return true; return false; }
             catch (Exception ex) { Program.Log("content-check-failed " + ex.Message); return true; }
         }
         private static void Blank(string file, int w, int h) {

@@ -4,7 +4,7 @@
  * Coordinates are points with y up, as CorelDRAW's; a page runs from (0, 0) to its size. A layer
  * keeps its shapes back to front. Undo and Redo take back and redo the Visible changes of the last
  * command group. Export paints a white PNG with each visible shape's box in its fill colour, or
- * its image for a bitmap.
+ * its image for a bitmap, and fails when no visible shape lies in the area.
  */
 using System;
 using System.Collections;
@@ -116,6 +116,10 @@ namespace CorelDRAW
         public ExportFilter ExportEx(string file, int filter, int range, StructExportOptions options, StructPaletteOptions palette)
         {
             Check();
+            // As CorelDRAW's, an export of an area that holds no visible shape fails.
+            var a = options.ExportArea;
+            if (!ActivePage.layers.Any(layer => layer.Visible && layer.shapes.Any(s => s.Visible && s.LeftX < a.x + a.Width && s.RightX > a.x && s.BottomY < a.y + a.Height && s.TopY > a.y)))
+                throw new COMException("Export failed.", unchecked((int)0x80004005));
             return new ExportFilter(this, file, options);
         }
 
