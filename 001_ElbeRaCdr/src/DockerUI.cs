@@ -2,7 +2,6 @@
  * Shows a PanelHost native child window as this WPF user control's entire content.
  */
 using System.Windows.Controls;
-using System.Windows.Interop;
 
 namespace ElbeRa.Cdr {
     public class DockerUI : UserControl {

@@ -3,7 +3,6 @@
  * other than the skipped ID, containing the point, else null.
  */
 using System;
-using System.Web;
 
 namespace ElbeRa {
     internal sealed partial class CdrDoc {

@@ -3,8 +3,6 @@
  * scan finishes.
  */
 using System;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 using System.Collections.Generic;
 
 namespace ElbeRa {

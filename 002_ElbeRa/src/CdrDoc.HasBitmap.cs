@@ -2,12 +2,6 @@
  * Checks a late-bound shape's type code, recursing through group members depth-first and stopping
  * at the first bitmap.
  */
-using System;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
-using SD = System.Drawing;
-using SDI = System.Drawing.Imaging;
-
 namespace ElbeRa
 {
     internal sealed partial class CdrDoc

@@ -7,7 +7,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 namespace ElbeRa {
     // CorelDRAW automation over COM late binding (no assembly references needed).
     internal sealed partial class CdrDoc {

@@ -4,11 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Net.Http;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace ElbeRa {
   internal sealed partial class CdrDoc {

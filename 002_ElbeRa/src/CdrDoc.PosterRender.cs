@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.CSharp.RuntimeBinder;
 namespace ElbeRa {
     internal sealed partial class CdrDoc {
         private object PosterRender(dynamic doc, Dictionary<string, object> p) {

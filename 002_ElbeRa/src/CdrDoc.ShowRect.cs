@@ -6,11 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
-using Microsoft.Win32;
 
 namespace ElbeRa
 {

@@ -8,22 +8,9 @@ using System;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Globalization;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.Drawing.Text;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace ElbeRa
 {
-    internal sealed partial class CdrDoc
-    {
-    }
-
     // 与前端 JSON 接口通信的迷你序列化器
     public static class Json
     {
