@@ -12,7 +12,7 @@ namespace ElbeRa {
                     if (!(bool)lyr.Visible) continue;
                     foreach (dynamic sh in lyr.Shapes) {
                         if ((int)sh.StaticID == skip) continue; // 跳过自身
-                        if ((int)sh.Type == 5 && IsVisible(sh)) {
+                        if ((int)sh.Type == BitmapShape && IsVisible(sh)) {
                             double lx = (double)sh.LeftX, rx = (double)sh.RightX;
                             // Negating Y keeps ty below by: TopY 10 and BottomY 2 give -10 and -2,
                             // so y = -5 hits.

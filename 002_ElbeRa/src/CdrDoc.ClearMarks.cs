@@ -41,7 +41,7 @@ namespace ElbeRa {
         private object Trace(dynamic shape, string kind) {
             step = "trace";
             try {
-                dynamic b = shape.Bitmap.Trace(kind == "text" ? 1 : 3);
+                dynamic b = shape.Bitmap.Trace(kind == "text" ? TraceLogo : TraceClipart);
                 try {
                     b.RemoveBackground = true;
                 } catch (Exception) {

@@ -23,7 +23,7 @@ namespace ElbeRa {
             // The resolution scales 72 by output pixels over area width: w=1440 and r-l=720 give
             // 144.
             dynamic app = App(); double dpi = Math.Max(1, Math.Round(72.0 * w / (r - l)));
-            var o = app.CreateStructExportOptions(); o.SizeX = w; o.SizeY = h; o.ResolutionX = (int)dpi; o.ResolutionY = (int)dpi; o.AntiAliasingType = 1; o.ImageType = 4; o.Transparent = false; o.Overwrite = true; o.MaintainAspect = false;
+            var o = app.CreateStructExportOptions(); o.SizeX = w; o.SizeY = h; o.ResolutionX = (int)dpi; o.ResolutionY = (int)dpi; o.AntiAliasingType = 1; o.ImageType = RGBImage; o.Transparent = false; o.Overwrite = true; o.MaintainAspect = false;
             // The rectangle starts at (l, -b), with width r-l and height b-t.
             o.ExportArea = app.CreateRect(l, -b, r - l, b - t);
             dynamic cdr = doc; var filter = cdr.ExportEx(file, PNG, 1, o, app.CreateStructPaletteOptions()); filter.Finish();

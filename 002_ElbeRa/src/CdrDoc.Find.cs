@@ -36,8 +36,8 @@ namespace ElbeRa
             foreach (dynamic shape in shapes)
             {
                 if ((int)shape.StaticID == id) return shape;
-                // Only type 7 shapes are descended into, and the first match in page order wins.
-                if ((int)shape.Type == 7)
+                // Only groups are descended into, and the first match in page order wins.
+                if ((int)shape.Type == GroupShape)
                 {
                     dynamic found = FindIn(shape.Shapes, id);
                     if (found != null) return found;

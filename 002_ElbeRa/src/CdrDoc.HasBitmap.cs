@@ -10,8 +10,8 @@ namespace ElbeRa
         static bool HasBitmap(dynamic s)
         {
             int t = (int)s.Type;
-            if (t == 5 /*cdrBitmapShape*/) return true;
-            if (t == 7 /*cdrGroupShape*/)
+            if (t == BitmapShape) return true;
+            if (t == GroupShape)
                 foreach (dynamic c in s.Shapes) if (HasBitmap(c)) return true;
             // Other shape types, and groups without bitmaps (including empty ones), yield false.
             return false;

@@ -41,8 +41,8 @@ namespace ElbeRa {
             try {
                 foreach (dynamic layer in (IEnumerable)doc.ActivePage.Layers) {
                     foreach (dynamic sh in (IEnumerable)layer.Shapes)
-                        if (((int)sh.Type) == 7) { // cdrGroupShape without children = focus mode
-                            // One group (type 7) with no child shapes is enough to mark focus
+                        if (((int)sh.Type) == GroupShape) { // a group without children = focus mode
+                            // One group with no child shapes is enough to mark focus
                             // mode.
                             if (((int)sh.Shapes.Count) == 0) { found = true; break; }
                         }

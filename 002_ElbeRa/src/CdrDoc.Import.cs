@@ -21,7 +21,7 @@ namespace ElbeRa {
         private dynamic Import(dynamic layer, string file) {
             dynamic app = App();
             step = "import";
-            dynamic shape = layer.ImportEx(file, 0, app.CreateStructImportOptions());
+            dynamic shape = layer.ImportEx(file, AutoSense, app.CreateStructImportOptions());
             shape.Finish();
             // The result is reread from ActiveShape after Finish, and null counts as a failed
             // import.

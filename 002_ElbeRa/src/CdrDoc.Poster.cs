@@ -22,15 +22,15 @@ namespace ElbeRa {
             if (n == 0) throw new Exception("请先选中要拆分的海报图片");
             if (n == 1) {
                 dynamic shape = sel.Item(1);
-                if ((int)shape.Type == 5) return PosterInfo(doc, shape);                      // 位图
+                if ((int)shape.Type == BitmapShape) return PosterInfo(doc, shape);                      // 位图
                 // Centre of the selection's bounds, e.g. TopY 10 and BottomY 4 give cy -7, passed
                 // with its StaticID to BitmapAt.
                 double cx = ((double)shape.LeftX + (double)shape.RightX) / 2;
                 double cy = -((double)shape.TopY + (double)shape.BottomY) / 2;                 // CDR 的 Y 朝上
                 dynamic bmp = BitmapAt(doc, cx, cy, (int)shape.StaticID);
                 if (bmp != null) return PosterInfo(doc, bmp);
-                // Type 7 is used itself only when no bitmap lies under it.
-                if ((int)shape.Type == 7) return PosterInfo(doc, shape);
+                // A group is used itself only when no bitmap lies under it.
+                if ((int)shape.Type == GroupShape) return PosterInfo(doc, shape);
             }
             // Reached for several shapes, or one matching none of the cases above.
             throw new Exception("请只选中一张海报图片（矢量海报可以先转换为位图）");

@@ -12,12 +12,12 @@ namespace ElbeRa
     internal sealed partial class CdrDoc
     {
         /// <summary>
-        /// A shape whose Type is 7 is not painted itself; each of its children is painted instead,
+        /// A group shape is not painted itself; each of its children is painted instead,
         /// recursively.
         /// </summary>
         private static void Blacken(dynamic s, dynamic black)
         {
-            if ((int)s.Type == 7)
+            if ((int)s.Type == GroupShape)
             {
                 foreach (dynamic child in s.Shapes)
                 {

@@ -32,7 +32,7 @@ namespace ElbeRa
             {
                 foreach (dynamic s in shapes)
                 {
-                    if ((int)s.Type != 5) { skipped++; continue; } // 不是位图
+                    if ((int)s.Type != BitmapShape) { skipped++; continue; } // 不是位图
                     int origId = (int)s.StaticID;
                     dynamic vec = Trace(s, "graphic");
                     // A result with the original StaticID means Trace handed back the same shape,

@@ -28,8 +28,8 @@ namespace ElbeRa
         private object app;
 
         private const string MarkName      = "privevan · 元素范围";
-        private const int    SplitLong     = 3000;         // split pieces' long edge (px)
-        private const int    SplitShort    = 256;          // split pieces' short edge floor (px)
+        private const int    SplitLong     = 3000;         // split poster's long edge cap (px)
+        private const int    SplitShort    = 256;          // split poster's long edge floor (px)
         private const int    TraceLogo     = 1;
         private const int    TraceClipart  = 3;
 
