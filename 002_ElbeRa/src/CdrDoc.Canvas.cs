@@ -23,11 +23,11 @@ namespace ElbeRa
 
             try
             {
-                foreach (dynamic page in doc.ActivePage.Layers)
+                foreach (dynamic layer in doc.ActivePage.Layers)
                 {
-                    if ((bool)page.Visible)
+                    if ((bool)layer.Visible)
                     {
-                        foreach (dynamic s in page.Shapes)
+                        foreach (dynamic s in layer.Shapes)
                         {
                             if (idset.Contains((int)s.StaticID) || !IsVisible(s) || !HasBitmap(s))
                                 continue;

@@ -41,16 +41,16 @@ namespace ElbeRa {
         private object Trace(dynamic shape, string kind) {
             step = "trace";
             try {
-                dynamic b = shape.Bitmap.Trace(kind == "text" ? TraceLogo : TraceClipart);
+                dynamic trace = shape.Bitmap.Trace(kind == "text" ? TraceLogo : TraceClipart);
                 try {
-                    b.RemoveBackground = true;
+                    trace.RemoveBackground = true;
                 } catch (Exception) {
                 }
                 try {
-                    b.DeleteOriginalObject = false;
+                    trace.DeleteOriginalObject = false;
                 } catch (Exception) {
                 }
-                dynamic paths = b.Finish();
+                dynamic paths = trace.Finish();
                 int n = paths != null ? (int)paths.Count : 0;
                 if (n == 0) {
                     Program.Log("trace-empty");

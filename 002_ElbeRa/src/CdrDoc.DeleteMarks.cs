@@ -11,7 +11,7 @@ sealed partial class CdrDoc
 {
     static void DeleteMarks(dynamic doc) {
         // Unreadable names and failed deletes are skipped silently; only outer errors get logged.
-        try { foreach (var page in doc.ActivePage.Layers) { List<object> rm = new List<object>(); foreach (var sh in page.Shapes) { try { if ((string)sh.Name == MarkName) rm.Add(sh); } catch (Exception) { } } foreach (dynamic s in rm) { try { s.Delete(); } catch (Exception) { } } } }
+        try { foreach (var layer in doc.ActivePage.Layers) { List<object> rm = new List<object>(); foreach (var sh in layer.Shapes) { try { if ((string)sh.Name == MarkName) rm.Add(sh); } catch (Exception) { } } foreach (dynamic s in rm) { try { s.Delete(); } catch (Exception) { } } } }
         catch (Exception ex) { Program.Log("delete-marks-failed " + ex.Message); }
     }
 }

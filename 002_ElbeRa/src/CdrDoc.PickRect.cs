@@ -24,24 +24,24 @@ namespace ElbeRa
             if ((int)sel.Count != 1)
                 throw new Exception(
                   "在海报上画一个矩形框住要拆出来的元素，只选中这个矩形，再点添加");
-            dynamic o = sel.Item(1);
-            if (HasBitmap(o))
+            dynamic shape = sel.Item(1);
+            if (HasBitmap(shape))
                 throw new Exception("选中的是图片。请在海报上画一个矩形框住元素，" +
                   "选中这个矩形再点添加");
-            double left = o.LeftX, right = o.RightX;
+            double left = shape.LeftX, right = shape.RightX;
             // Negating the y values flips the axis so that top is smaller than bottom; for
             // example, TopY 100 and BottomY 20 become -100 and -20.
-            double top = -(double)o.TopY, bottom = -(double)o.BottomY;
+            double top = -(double)shape.TopY, bottom = -(double)shape.BottomY;
 
             // The centre is computed on the flipped axis, so the lookup uses the same coordinates
             // as the returned rect.
-            dynamic biObj = BitmapAt(doc, (left + right) / 2.0, (top + bottom) / 2.0,
-                (int)o.StaticID);
-            if (biObj == null)
+            dynamic bitmap = BitmapAt(doc, (left + right) / 2.0, (top + bottom) / 2.0,
+                (int)shape.StaticID);
+            if (bitmap == null)
                 throw new Exception("矩形底下没有找到海报图片：请把矩形画在海报上面");
-            if ((int)o.Type == 1)
-                try { o.Name = MarkName; } catch (Exception) { }
-            dynamic info = PosterInfo(doc, biObj);
+            if ((int)shape.Type == 1)
+                try { shape.Name = MarkName; } catch (Exception) { }
+            dynamic info = PosterInfo(doc, bitmap);
             info["rect"] = Rect(left, top, right, bottom);
             return info;
         }

@@ -19,18 +19,18 @@ namespace ElbeRa {
       var parts = new List<Dictionary<string, object>>();
       // Items that are not dictionaries are skipped, so a list with none of them hits the
       // empty-parts error below.
-      var parts0 = Json.Value(p, "parts") as System.Collections.IEnumerable;
-      if (parts0 != null) foreach (object item0 in parts0) { var one0 = item0 as Dictionary<string, object>; if (one0 != null) parts.Add(one0); }
+      var raw = Json.Value(p, "parts") as System.Collections.IEnumerable;
+      if (raw != null) foreach (object item in raw) { var part = item as Dictionary<string, object>; if (part != null) parts.Add(part); }
       if (parts.Count == 0) throw new Exception("没有可放回的对象");
       var images = new List<string>();
       doc.BeginCommandGroup("privevan · 拆分对象");
       // The finally block always closes the command group and deletes every image recorded so far,
       // even when a part fails halfway.
       try {
-        dynamic source = poster.Layer;
+        dynamic target = poster.Layer;
         // Parts go onto the poster's layer, or onto the active layer if that one is locked or
         // hidden.
-        if (!(bool)source.Editable || !(bool)source.Visible) source = doc.ActiveLayer;
+        if (!(bool)target.Editable || !(bool)target.Visible) target = doc.ActiveLayer;
         dynamic selection = application.CreateShapeRange();
         dynamic below = poster;
         int first = 0;
@@ -43,7 +43,7 @@ namespace ElbeRa {
           images.Add(path);
           var rect = Json.Dict(part, "rect");
           double left = Json.Number(rect, "left"), top = Json.Number(rect, "top"), right = Json.Number(rect, "right"), bottom = Json.Number(rect, "bottom");
-          dynamic created = Import(source, path);
+          dynamic created = Import(target, path);
           step = "position";
           // The Y argument is the negated bottom. For example, left 5, top 10, right 25, bottom 30
           // gives (5, -30, 20, 20).

@@ -16,11 +16,11 @@ namespace ElbeRa
     // 其余字段由 SavePng 读取落盘
     private object Replace(dynamic doc, Dictionary<string, object> p)
     {
-      dynamic sel = Find(doc, (int)Json.Number(p, "id"));
-      if (sel == null) throw new Exception("生成的图片已被删除");
+      dynamic original = Find(doc, (int)Json.Number(p, "id"));
+      if (original == null) throw new Exception("生成的图片已被删除");
 
       // 记下原图边界（世界坐标）—— 新图按此摆放
-      double left = sel.LeftX, right = sel.RightX, top = sel.TopY, bottom = sel.BottomY;
+      double left = original.LeftX, right = original.RightX, top = original.TopY, bottom = original.BottomY;
       string name = Json.String(p, "name");
       string img = SavePng(p);
 
@@ -29,16 +29,16 @@ namespace ElbeRa
       try
       {
         // 置入 PNG 到原图所在图层
-        dynamic newShape = Import(sel.Layer, img);
+        dynamic newShape = Import(original.Layer, img);
         step = "position";
         // Width and height come from the saved edges, e.g. left 10 and right 40 give width 30.
         newShape.SetBoundingBox(left, bottom, right - left, top - bottom, false);
         // 新图名：用传入名，缺省沿用原图名
-        try { newShape.Name = (name != null) ? (string)name : (string)sel.Name; } catch { }
+        try { newShape.Name = (name != null) ? (string)name : (string)original.Name; } catch { }
         // 叠放次序：置于原图之前
-        try { newShape.OrderFrontOf(sel); } catch { }
+        try { newShape.OrderFrontOf(original); } catch { }
         // The delete comes after OrderFrontOf, which needs the old shape as its reference.
-        sel.Delete();                       // 删原图
+        original.Delete();                       // 删原图
         try { newShape.CreateSelection(); } catch { }   // 新图置回选中
         return new Dictionary<string, object> { { "id", (int)newShape.StaticID } };
       }

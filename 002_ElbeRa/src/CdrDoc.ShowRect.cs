@@ -30,19 +30,19 @@ namespace ElbeRa
             {
                 // Clearing old marks inside the same group lets one undo restore them.
                 DeleteMarks(d);                                    // 换海报直接换位置
-                dynamic lay = poster.Layer;
-                if (!(bool)lay.Editable) lay = d.ActiveLayer;
+                dynamic layer = poster.Layer;
+                if (!(bool)layer.Editable) layer = d.ActiveLayer;
 
                 // Corner is (left, -bottom); rect 10,20,110,70 gives corner (10,-70), size 100×50.
-                dynamic rr = lay.CreateRectangle2(left, -bottom, right - left, bottom - top);
-                rr.Name = MarkName;
-                try { rr.Fill.ApplyNoFill(); } catch (Exception) { }
+                dynamic mark = layer.CreateRectangle2(left, -bottom, right - left, bottom - top);
+                mark.Name = MarkName;
+                try { mark.Fill.ApplyNoFill(); } catch (Exception) { }
                 // Width scales with size but never drops below 0.5: 100+50 gives 0.375, so 0.5 is
                 // used. If this fails, only the colour is set.
-                try { rr.Outline.SetProperties(Math.Max(0.5, (right - left + bottom - top) / 400.0),
+                try { mark.Outline.SetProperties(Math.Max(0.5, (right - left + bottom - top) / 400.0),
                              app.OutlineStyles.Item(3), app.CreateRGBColor(255, 40, 40)); }
-                catch (Exception) { try { rr.Outline.Color.RGBAssign(255, 40, 40); } catch (Exception) { } }
-                d.CreateSelection(rr);
+                catch (Exception) { try { mark.Outline.Color.RGBAssign(255, 40, 40); } catch (Exception) { } }
+                d.CreateSelection(mark);
                 return true;
             }
             finally { d.EndCommandGroup(); }

@@ -300,7 +300,7 @@ namespace ElbeRa
                 case "doc":
                     var action = Json.String(p, "action");
                     var sw = System.DateTime.Now;
-                    try { var out_ = await doc.Execute(action, p); Program.Log("doc " + action + " " + (int)(System.DateTime.Now - sw).TotalMilliseconds + "ms"); return out_; }
+                    try { var result = await doc.Execute(action, p); Program.Log("doc " + action + " " + (int)(System.DateTime.Now - sw).TotalMilliseconds + "ms"); return result; }
                     catch (Exception ex) { Program.Log("doc-error " + action + " " + ex.Message); throw; }
                 case "store.read":
                 {
