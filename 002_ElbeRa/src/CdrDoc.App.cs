@@ -40,7 +40,7 @@ namespace ElbeRa {
    object a = App(), doc;
    if (key != null) {
     // A missing, null or unresponsive entry stops before fn runs.
-    if (!this.docs.TryGetValue(key, out doc) || doc == null || !Alive(doc))
+    if (!docs.TryGetValue(key, out doc) || doc == null || !Alive(doc))
      throw new Exception("原文档已关闭，请从任务记录保存结果图片");
     try { ((dynamic)doc).Activate(); } catch (Exception) { }
    } else {
@@ -51,7 +51,7 @@ namespace ElbeRa {
    ((dynamic)doc).Unit = Points;
    // finally restores the unit even when fn throws; a failed restore is swallowed so fn's
    // exception survives.
-   try { return fn((object)doc); }
+   try { return fn(doc); }
    finally { try { ((dynamic)doc).Unit = unit; } catch (Exception) { } }
   }
 

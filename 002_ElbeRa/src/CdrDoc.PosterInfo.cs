@@ -14,7 +14,7 @@ namespace ElbeRa {
       if ((int)s.Type == BitmapShape) {
         try {
           // If reading the resolution throws, the error is logged and the 2048 default stays.
-          double dpi = (double)((dynamic)s).Bitmap.ResolutionX; if (dpi > 1) target = Math.Max(w, h) / 72 * dpi;
+          double dpi = (double)s.Bitmap.ResolutionX; if (dpi > 1) target = Math.Max(w, h) / 72 * dpi;
         } catch (Exception e) { Program.Log("bitmap-dpi-failed " + e.Message); }
       }
       // Any target under 1920 drops to 1536, then the clamp keeps it within 256 to 3000.

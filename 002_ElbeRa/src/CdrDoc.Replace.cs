@@ -34,7 +34,7 @@ namespace ElbeRa
         // Width and height come from the saved edges, e.g. left 10 and right 40 give width 30.
         newShape.SetBoundingBox(left, bottom, right - left, top - bottom, false);
         // 新图名：用传入名，缺省沿用原图名
-        try { newShape.Name = (name != null) ? (string)name : (string)original.Name; } catch { }
+        try { newShape.Name = (name != null) ? name : (string)original.Name; } catch { }
         // 叠放次序：置于原图之前
         try { newShape.OrderFrontOf(original); } catch { }
         // The delete comes after OrderFrontOf, which needs the old shape as its reference.

@@ -67,7 +67,7 @@ namespace ElbeRa
             {
                 foreach (Action action in queue.GetConsumingEnumerable()) action();
             });
-            { sta.IsBackground = true; sta.Name = "CorelDRAW"; sta.SetApartmentState(System.Threading.ApartmentState.STA); }
+            sta.IsBackground = true; sta.Name = "CorelDRAW"; sta.SetApartmentState(System.Threading.ApartmentState.STA);
             // The apartment state must be set before Start. Marking the thread as background keeps
             // it from holding the process open at exit.
             sta.Start();
